@@ -160,13 +160,15 @@ namespace BackupBox.Server
             var menu = new ContextMenuStrip();
             // Show is needed because closing the window only hides it.
             menu.Items.Add("打开面板", null, delegate { Show(); WindowState = FormWindowState.Normal; });
-            menu.Items.Add(_core.IsRunning ? "停止监听" : "启动监听", null, delegate
+            ToolStripItem toggle = menu.Items.Add(_core.IsRunning ? "停止监听" : "启动监听", null, delegate
             {
                 if (_core.IsRunning) _core.Stop(); else _core.Start(Port());
                 RefreshAll();
             });
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("退出", null, delegate { _reallyExit = true; Close(); });
+            // The label follows the listener, which starts after this menu is built.
+            menu.Opening += delegate { toggle.Text = _core.IsRunning ? "停止监听" : "启动监听"; };
             _tray.ContextMenuStrip = menu;
             _tray.DoubleClick += delegate { Show(); WindowState = FormWindowState.Normal; };
 

@@ -25,7 +25,7 @@ namespace BackupBox.Server
             ClientSize = new System.Drawing.Size(392, 138);
             Widgets.ThemeForm(this);
             var lbl = new Label { Text = prompt, AutoSize = true, Font = Theme.Body(), ForeColor = Theme.Text1, Location = new System.Drawing.Point(20, 18) };
-            _txt = new TextBox { Width = 336 };
+            _txt = new TextBox { Width = 336, Text = def };
             var host = new FieldHost(_txt, 352) { Location = new System.Drawing.Point(20, 46) };
             var ok = new FlatButton(true) { Text = "确定", DialogResult = DialogResult.OK, Size = new System.Drawing.Size(88, 32), Location = new System.Drawing.Point(204, 90) };
             var no = new FlatButton(false) { Text = "取消", DialogResult = DialogResult.Cancel, Size = new System.Drawing.Size(88, 32), Location = new System.Drawing.Point(300, 90) };
@@ -321,12 +321,11 @@ namespace BackupBox.Server
                 BxLog.Info("收到备份: " + agentId + "/" + alias + "/" + Path.GetFileName(outPath) + " " + Util.HumanSize(tmpSize));
                 return true;
             }
-            catch
+            finally
             {
+                // A refused or failed merge leaves no ".merging" file behind; an exception still
+                // reaches HandleSafe for the server_error reply.
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
-                // Rethrowing lets HandleSafe send the server_error reply; only the temporary merge
-                // file is removed here.
-                throw;
             }
         }
 
