@@ -141,8 +141,8 @@ namespace BackupBox.Common
                 string sh = Path.Combine(_o.DownloadDir, "update.sh");
                 File.WriteAllText(sh, "#!/bin/sh\n"
                     + "while kill -0 " + pid + " 2>/dev/null; do sleep 1; done\n"
-                    + "cd \"" + src + "\" && for f in *; do case \"$f\" in data|logs) ;; *) cp -R \"$f\" \"" + app + "/\" ;; esac; done\n"
-                    + "cd \"" + app + "\" && exec mono \"" + exe + "\"\n");
+                    + "for f in \"" + src + "\"/*; do case \"${f##*/}\" in data|logs) ;; *) cp -R \"$f\" \"" + app + "/\" ;; esac; done\n"
+                    + "exec mono \"" + exe + "\"\n");
                 psi = new ProcessStartInfo("/bin/sh", "\"" + sh + "\"");
             }
             else
