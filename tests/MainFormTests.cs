@@ -40,19 +40,6 @@ namespace BackupBox.Server.Tests
             catch (WebException) { return false; }
         }
 
-        private static FileRow AddFile(IndexDb db, string agent, string dir, string alias, int daysAgo)
-        {
-            string p = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".db");
-            File.WriteAllBytes(p, new byte[2048]);
-            var f = new FileRow
-            {
-                AgentId = agent, Alias = alias, Filename = Path.GetFileName(p), Size = 2048, Sha256 = new string('b', 64),
-                StoredPath = p, ReceivedAt = DateTime.Now.AddDays(-daysAgo).ToString("yyyy-MM-dd HH:mm:ss")
-            };
-            db.AddFile(f);
-            return f;
-        }
-
         [Fact]
         public void Start_OneInstance_LogsBesideExe_ListensOnPortSetting()
         {
@@ -109,11 +96,11 @@ namespace BackupBox.Server.Tests
                 int port = FreePort();
                 var db = new IndexDb(Path.Combine(dir, "server.db"));
                 string id = db.Register("pc1", "h1", "").Item1;
-                AddFile(db, id, dir, "main", 0);
+                AddFile(db, id, dir, 0);
                 MainForm f = Open(dir, port);
                 try
                 {
-                    FileRow old = AddFile(db, id, dir, "main", 30);
+                    FileRow old = AddFile(db, id, dir, 30);
                     Assert.Equal(1, Ui.Answering(() => Click(f, "立即执行保留清扫")));
                     Assert.False(File.Exists(old.StoredPath));
                     Assert.Equal("1", Find<MetricTile>(f, m => m.Caption == "数据端").Value);
@@ -177,9 +164,9 @@ namespace BackupBox.Server.Tests
                 string dir = TempDir();
                 var db = new IndexDb(Path.Combine(dir, "server.db"));
                 string a = db.Register("pc1", "h1", "").Item1, b = db.Register("pc2", "h2", "").Item1;
-                FileRow gone = AddFile(db, a, dir, "main", 0);
-                AddFile(db, a, dir, "alt", 0);
-                AddFile(db, b, dir, "main", 0);
+                FileRow gone = AddFile(db, a, dir, 0);
+                AddFile(db, a, dir, 0, "alt");
+                AddFile(db, b, dir, 0);
                 MainForm f = Open(dir, FreePort());
                 try
                 {

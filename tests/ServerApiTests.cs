@@ -162,25 +162,12 @@ namespace BackupBox.Server.Tests
             Assert.Equal(0, (int)status("other")["done"]);
         }
 
-        private FileRow AddOld(string agentId, int daysAgo, int fileKeep = 0, string receivedAt = null)
-        {
-            string p = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".db");
-            File.WriteAllText(p, "x");
-            var f = new FileRow
-            {
-                AgentId = agentId, Alias = "main", Filename = Path.GetFileName(p), Size = 1, Sha256 = new string('a', 64),
-                StoredPath = p, ReceivedAt = receivedAt ?? DateTime.Now.AddDays(-daysAgo).ToString("yyyy-MM-dd HH:mm:ss"), KeepDays = fileKeep
-            };
-            _db.AddFile(f);
-            return f;
-        }
-
         [Fact]
         public void Sweep_DeletesExpiredBackupsAndStaleUploads()
         {
             string a = Register()[1], b = Register()[1];
             _db.SetAgentKeepDays(b, 30);
-            FileRow expired = AddOld(a, 10), kept = AddOld(b, 10);
+            FileRow expired = AddFile(_db, a, _dir, 10), kept = AddFile(_db, b, _dir, 10);
             string stale = Path.Combine(_core.RootDir, "_uploads", a, "old"), fresh = Path.Combine(_core.RootDir, "_uploads", a, "new");
             foreach (string d in new[] { stale, fresh }) { Directory.CreateDirectory(d); File.WriteAllText(Path.Combine(d, "_total"), "3"); }
             File.SetLastWriteTime(Path.Combine(stale, "_total"), DateTime.Now.AddDays(-3));
@@ -199,11 +186,11 @@ namespace BackupBox.Server.Tests
         {
             string a = Register()[1], b = Register()[1];
             _db.SetAgentKeepDays(b, 30);
-            FileRow fileKeep = AddOld(b, 5, fileKeep: 3);
-            AddOld(b, 10);                        // agent's 30 days
-            FileRow global = AddOld(a, 10);       // global 7 days
-            AddOld(a, 1);
-            AddOld(a, 999, receivedAt: "garbage"); // unreadable time never expires
+            FileRow fileKeep = AddFile(_db, b, _dir, 5, fileKeep: 3);
+            AddFile(_db, b, _dir, 10);                        // agent's 30 days
+            FileRow global = AddFile(_db, a, _dir, 10);       // global 7 days
+            AddFile(_db, a, _dir, 1);
+            AddFile(_db, a, _dir, 999, receivedAt: "garbage"); // unreadable time never expires
 
             Assert.Equal(new[] { fileKeep.StoredPath, global.StoredPath }.OrderBy(x => x),
                 _db.SelectExpired(7, DateTime.Now).Select(f => f.StoredPath).OrderBy(x => x));

@@ -55,6 +55,20 @@ namespace BackupBox.Server.Tests
             }
         }
 
+        /// <summary>Indexes a small stored file received daysAgo days ago, as MergeAndStore would.</summary>
+        public static FileRow AddFile(IndexDb db, string agent, string dir, int daysAgo, string alias = "main", int fileKeep = 0, string receivedAt = null)
+        {
+            string p = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".db");
+            File.WriteAllBytes(p, new byte[2048]);
+            var f = new FileRow
+            {
+                AgentId = agent, Alias = alias, Filename = Path.GetFileName(p), Size = 2048, Sha256 = new string('a', 64),
+                StoredPath = p, ReceivedAt = receivedAt ?? DateTime.Now.AddDays(-daysAgo).ToString("yyyy-MM-dd HH:mm:ss"), KeepDays = fileKeep
+            };
+            db.AddFile(f);
+            return f;
+        }
+
         public static byte[] Utf8(string s) { return Encoding.UTF8.GetBytes(s); }
 
         public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control

@@ -96,7 +96,7 @@ namespace BackupBox.Common
         private void Install()
         {
             if (_found == null) return;
-            if (_o.IsBusy()) { Say("有数据端正在上传，传完再升级"); return; }
+            if (_o.IsBusy()) { _o.Log("有上传在进行，暂不升级"); Say("有数据端正在上传，传完再升级"); return; }
             try
             {
                 Directory.CreateDirectory(_o.DownloadDir);
