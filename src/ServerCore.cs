@@ -77,7 +77,7 @@ namespace BackupBox.Server
                     BxLog.Info("监听已启动: " + pre);
                     return pre.IndexOf("+:", StringComparison.Ordinal) >= 0 ? "lan" : "local";
                 }
-                catch (HttpListenerException ex)
+                catch (System.ComponentModel.Win32Exception ex) // HttpListenerException; SocketException under Mono
                 {
                     BxLog.Warn("绑 " + pre + " 失败: " + ex.Message);
                 }

@@ -66,6 +66,15 @@ namespace BackupBox.Server.Tests
         }
 
         [Fact]
+        public void Start_PortTaken_ReturnsNull()
+        {
+            var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 0);
+            taken.Start();
+            try { Assert.Null(new ServerCore(_db).Start(((System.Net.IPEndPoint)taken.LocalEndpoint).Port)); }
+            finally { taken.Stop(); }
+        }
+
+        [Fact]
         public void Register_GivesCredentials_RefusesBadJsonAndClosedRegistration()
         {
             string[] auth = Register();
