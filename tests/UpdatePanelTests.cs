@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
@@ -74,12 +75,12 @@ namespace BackupBox.Server.Tests
             WithPanel("1.9.0", (panel, button) =>
             {
                 panel.MaybeAutoCheck();
-                Assert.Contains(AllLabels(panel), t => t == "发现新版本 v1.10.0");
+                Assert.Contains(All<Label>(panel).Select(l => l.Text), t => t == "发现新版本 v1.10.0");
                 Assert.True(button("下载并安装").Enabled);
 
                 Describe("1.9.0", "x");
                 button("检查更新").PerformClick();
-                Assert.Contains(AllLabels(panel), t => t == "已是最新版本 v1.9.0");
+                Assert.Contains(All<Label>(panel).Select(l => l.Text), t => t == "已是最新版本 v1.9.0");
                 Assert.False(button("下载并安装").Enabled);
             });
         }
@@ -94,20 +95,15 @@ namespace BackupBox.Server.Tests
                 panel.MaybeAutoCheck();
                 _busy = true;
                 button("下载并安装").PerformClick();
-                Assert.Contains(AllLabels(panel), t => t.Contains("正在上传"));
+                Assert.Contains(All<Label>(panel).Select(l => l.Text), t => t.Contains("正在上传"));
                 Assert.False(Directory.Exists(Path.Combine(_dir, "update")));
 
                 _busy = false;
                 button("下载并安装").PerformClick();
-                Assert.Contains(AllLabels(panel), t => t.Contains("校验失败"));
+                Assert.Contains(All<Label>(panel).Select(l => l.Text), t => t.Contains("校验失败"));
                 Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "update")));
                 Assert.False(_exited);
             });
-        }
-
-        private static IEnumerable<string> AllLabels(Control root)
-        {
-            foreach (Label l in All<Label>(root)) yield return l.Text;
         }
     }
 }
