@@ -162,7 +162,7 @@ namespace BackupBox.Server
             menu.Items.Add("打开面板", null, delegate { Show(); WindowState = FormWindowState.Normal; });
             ToolStripItem toggle = menu.Items.Add(_core.IsRunning ? "停止监听" : "启动监听", null, delegate
             {
-                if (_core.IsRunning) _core.Stop(); else _core.Start(Port());
+                if (_core.IsRunning) _core.Stop(); else _localOnly = (_core.Start(Port()) == "local");
                 RefreshAll();
             });
             menu.Items.Add(new ToolStripSeparator());

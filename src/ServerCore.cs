@@ -45,6 +45,8 @@ namespace BackupBox.Server
         /// Changed only through Interlocked in Handle.
         /// </summary>
         private int _activeUploads;
+        /// <summary>Lets one request at a time find an upload complete and merge it.</summary>
+        private readonly object _mergeLock = new object();
 
         public ServerCore(IndexDb db) { _db = db; }
 
@@ -209,9 +211,9 @@ namespace BackupBox.Server
             string dir = UploadDir(agentId, uploadId);
             if (!Directory.Exists(dir)) { Reply(ctx, 200, resp); return; }
             string metaFile = MetaPath(dir);
-            // _total holds the chunk count; if it is unparsable, total stays 0 and no chunk index
-            // is reported.
-            int total; int.TryParse(File.ReadAllText(metaFile), out total);
+            // _total holds the chunk count; if it is missing (a direct upload still writing its
+            // part) or unparsable, total stays 0 and no chunk index is reported.
+            int total; int.TryParse(File.Exists(metaFile) ? File.ReadAllText(metaFile) : "", out total);
             foreach (string f in Directory.GetFiles(dir, "*.part"))
             {
                 int i;
@@ -267,12 +269,15 @@ namespace BackupBox.Server
             // size; earlier chunks stay so the client can resend this one.
             if (PartBytes(d) > size)
             { try { File.Delete(chunkPath); } catch { } Reply(ctx, 400, new SimpleResponse { ok = false, error = "bad_chunk" }); return; }
-            bool complete = true;
-            // The merge runs on whichever request supplies the last missing index, whatever order
-            // chunks arrive in.
-            for (int i = 0; i < total; i++) if (!File.Exists(Path.Combine(d, i + ".part"))) { complete = false; break; }
-            if (complete && !MergeAndStore(d, total, agentId, alias, filename, sha, size))
-            { try { Directory.Delete(d, true); } catch { } Reply(ctx, 400, new SimpleResponse { ok = false, error = "sha_mismatch" }); return; }
+            lock (_mergeLock)
+            {
+                bool complete = true;
+                // The merge runs on whichever request supplies the last missing index, whatever
+                // order chunks arrive in; a request that comes after the merge finds the parts gone.
+                for (int i = 0; i < total; i++) if (!File.Exists(Path.Combine(d, i + ".part"))) { complete = false; break; }
+                if (complete && !MergeAndStore(d, total, agentId, alias, filename, sha, size))
+                { try { Directory.Delete(d, true); } catch { } Reply(ctx, 400, new SimpleResponse { ok = false, error = "sha_mismatch" }); return; }
+            }
             Reply(ctx, 200, new SimpleResponse { ok = true });
         }
 

@@ -185,7 +185,10 @@ namespace BackupBox.Server.Tests
                     TreeNode leaf = tree.Nodes.Cast<TreeNode>().Single(n => n.Text.EndsWith(a)).Nodes.Find("main", false)[0].Nodes[0];
                     FileRow row = (FileRow)leaf.Tag;
                     Assert.Equal(gone.StoredPath, row.StoredPath);
-                    tree.SelectedNode = leaf;
+                    tree.SelectedNode = tree.Nodes.Cast<TreeNode>().Single(n => n.Text.EndsWith(a)).Nodes.Find("alt", false)[0].Nodes[0];
+                    // A right-click picks the node under the mouse for the menu.
+                    typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(leaf, MouseButtons.Right, 1, 0, 0) });
                     Assert.Equal(1, Ui.Answering(() => tree.ContextMenuStrip.Items[1].PerformClick()));
                     Assert.False(File.Exists(gone.StoredPath));
                     Assert.Null(db.GetFile(row.Id));
@@ -264,6 +267,10 @@ namespace BackupBox.Server.Tests
             {
                 int port = FreePort();
                 MainForm f = Open(TempDir(), port);
+                var menu = (ContextMenuStrip)Tray(f, 1).Owner;
+                menu.Show(System.Drawing.Point.Empty);
+                Assert.Equal("停止监听", Tray(f, 1).Text);
+                menu.Close();
                 f.Close();
                 Ui.Pump(100);
                 Assert.False(f.Visible);
