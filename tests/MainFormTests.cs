@@ -182,10 +182,11 @@ namespace BackupBox.Server.Tests
                     Assert.Equal("pc2 · " + b, tree.Nodes.Cast<TreeNode>().Single().Text);
 
                     filter.SelectedIndex = 0;
-                    TreeNode leaf = tree.Nodes.Cast<TreeNode>().Single(n => n.Text.EndsWith(a)).Nodes.Find("main", false)[0].Nodes[0];
+                    TreeNode pc1 = tree.Nodes.Cast<TreeNode>().Single(n => n.Text.EndsWith(a));
+                    TreeNode leaf = pc1.Nodes.Find("main", false)[0].Nodes[0];
                     FileRow row = (FileRow)leaf.Tag;
                     Assert.Equal(gone.StoredPath, row.StoredPath);
-                    tree.SelectedNode = tree.Nodes.Cast<TreeNode>().Single(n => n.Text.EndsWith(a)).Nodes.Find("alt", false)[0].Nodes[0];
+                    tree.SelectedNode = pc1.Nodes.Find("alt", false)[0].Nodes[0];
                     // A right-click picks the node under the mouse for the menu.
                     typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(tree, new object[] { new TreeNodeMouseClickEventArgs(leaf, MouseButtons.Right, 1, 0, 0) });
