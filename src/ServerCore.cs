@@ -129,7 +129,7 @@ namespace BackupBox.Server
             {
                 var ep = ctx.Request.RemoteEndPoint;
                 if (ep == null) return "";
-                return ep.Address.AddressFamily ==System.Net.Sockets.AddressFamily.InterNetworkV6 ? ep.Address.ToString() : ep.Address.ToString();
+                return ep.Address.ToString();
             }
             catch { return ""; }
         }
