@@ -201,11 +201,11 @@ namespace BackupBox.Server
             int dash = uploadId.LastIndexOf('-');
             // The upload id is "sha-size": split at the last dash because a hex hash has none, and
             // dash > 0 guarantees a non-empty hash part. For "abc…f-1048576" the hash is "abc…f"
-            // and the size is 1048576; an unparsable size leaves size0 at 0.
+            // and the size is 1048576; an unparsable size leaves size at 0.
             if (dash > 0)
             {
-                long size0; long.TryParse(uploadId.Substring(dash + 1), out size0);
-                if (_db.HasContent(agentId, alias, uploadId.Substring(0, dash), size0))
+                long size; long.TryParse(uploadId.Substring(dash + 1), out size);
+                if (_db.HasContent(agentId, alias, uploadId.Substring(0, dash), size))
                 { resp.done = 1; Reply(ctx, 200, resp); return; }
             }
             string dir = UploadDir(agentId, uploadId);
@@ -238,7 +238,7 @@ namespace BackupBox.Server
             if (total <= 0) total = 1;
 
             // 64 is the length of a hex SHA-256. The size cap is 20 GiB = 21,474,836,480 bytes.
-            if (string.IsNullOrEmpty(alias) || string.IsNullOrEmpty(filename) || string.IsNullOrEmpty(sha) || sha.Length != 64 || size <= 0 || size > (long)20 * 1024 * 1024 * 1024)
+            if (string.IsNullOrEmpty(alias) || string.IsNullOrEmpty(filename) || string.IsNullOrEmpty(sha) || sha.Length != 64 || size <= 0 || size > 20L * 1024 * 1024 * 1024)
             { Reply(ctx, 400, new SimpleResponse { ok = false, error = "bad_headers" }); return; }
 
             // 直传路径：整文件一块
@@ -312,7 +312,6 @@ namespace BackupBox.Server
                 // millisecond suffix keeps the name unique.
                 if (File.Exists(outPath)) outPath = Path.Combine(aliasDir, stamp + "_" + sha.Substring(0, 8) + "_" + DateTime.Now.Millisecond + ".db");
                 File.Move(tmp, outPath);
-                int keepDays = _db.GetAgentKeepDays(agentId); // 为将来按端改保留留钩子；现行语义=全局清理
                 var fr = new FileRow
                 {
                     AgentId = agentId, Alias = alias, Filename = Path.GetFileName(outPath),
@@ -339,7 +338,7 @@ namespace BackupBox.Server
         {
             // Without an upload id, each request gets a fresh directory from the ticks, so such an
             // upload can never be resumed.
-            if (string.IsNullOrEmpty(uid)) uid = ("d" + Math.Abs(agentId.GetHashCode()) + DateTime.Now.Ticks);
+            if (string.IsNullOrEmpty(uid)) uid = "d" + Math.Abs(agentId.GetHashCode()) + DateTime.Now.Ticks;
             return Path.Combine(RootDir, "_uploads", Util.SafeName(agentId), Util.SafeName(uid));
         }
         private static string MetaPath(string dir) { return Path.Combine(dir, "_total"); }
