@@ -250,19 +250,19 @@ namespace BackupBox.Server
             _gridAgents.Columns.Add(Widgets.Col("bytes", "占用", 100));
             _gridAgents.Columns.Add(Widgets.Col("state", "状态", 84));
 
-            FlowLayoutPanel opsI = new FlowLayoutPanel
+            FlowLayoutPanel ops = new FlowLayoutPanel
             {
                 Dock = DockStyle.Bottom, Height = 46, BackColor = Theme.Card,
                 FlowDirection = FlowDirection.LeftToRight, WrapContents = false,
                 Padding = new Padding(0, 7, 0, 0)
             };
-            opsI.Controls.Add(Widgets.Button("吊销所选", delegate { AgentAct(delegate(string id) { _db.Revoke(id, true); }); }));
-            opsI.Controls.Add(Widgets.Button("恢复", delegate { AgentAct(delegate(string id) { _db.Revoke(id, false); }); }));
-            opsI.Controls.Add(Widgets.Button("重置令牌", delegate { AgentAct(ResetToken); }));
-            opsI.Controls.Add(Widgets.Button("改保留天数", delegate { AgentKeepDlg(); }));
+            ops.Controls.Add(Widgets.Button("吊销所选", delegate { AgentAct(delegate(string id) { _db.Revoke(id, true); }); }));
+            ops.Controls.Add(Widgets.Button("恢复", delegate { AgentAct(delegate(string id) { _db.Revoke(id, false); }); }));
+            ops.Controls.Add(Widgets.Button("重置令牌", delegate { AgentAct(ResetToken); }));
+            ops.Controls.Add(Widgets.Button("改保留天数", delegate { AgentKeepDlg(); }));
 
             _agentsCard.Body.Controls.Add(_gridAgents);
-            _agentsCard.Body.Controls.Add(opsI);
+            _agentsCard.Body.Controls.Add(ops);
         }
 
         void BuildFiles()
@@ -407,8 +407,7 @@ namespace BackupBox.Server
                         {
                             FileRow f = SelectedFile();
                             if (f == null) return;
-                            SaveFileDialog d = new SaveFileDialog { FileName = f.Filename };
-                            using (d) 
+                            using (SaveFileDialog d = new SaveFileDialog { FileName = f.Filename })
                             {
                                 if (d.ShowDialog(this) != DialogResult.OK) return;
                                 // Overwrites an existing file at the chosen path, since
