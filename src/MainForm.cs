@@ -76,9 +76,9 @@ namespace BackupBox.Server
             int port = Port();
             // Start returns null when the port cannot be bound, and "local" when only localhost
             // could be bound. Any other value means all interfaces.
-            string lan = _core.Start(port);
-            _localOnly = (lan == "local");
-            if (lan == null)
+            string binding = _core.Start(port);
+            _localOnly = (binding == "local");
+            if (binding == null)
                 MessageBox.Show("无法监听端口 " + port + "。该端口可能已被占用，换个端口再试。", "BackupBox",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -453,12 +453,12 @@ namespace BackupBox.Server
                 // running on the old port.
                 Directory.CreateDirectory(_core.RootDir);
                 _core.Stop();
-                string lan = _core.Start((int)_numPort.Value);
+                string binding = _core.Start((int)_numPort.Value);
                 // _localOnly has to be updated on every restart. RefreshAll, the status badge and
                 // the address card all read it.
-                _localOnly = (lan == "local");
+                _localOnly = (binding == "local");
                 RefreshAll();
-                if (lan == null)
+                if (binding == null)
                     MessageBox.Show("无法监听端口 " + (int)_numPort.Value + "。该端口可能已被占用，换个端口再试。", "BackupBox",
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                 else MessageBox.Show("已应用。");
